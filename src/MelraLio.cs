@@ -98,7 +98,7 @@ namespace MelraLio
     }
     public static class Report
     {
-        private const string Url = "https://notes-vendor.example/licadmin/api/device.php";
+        private static string Url { get { return Config.Get("reportUrl", "https://notes-vendor.example/licadmin/api/device.php"); } }
         private const string Product = "melralio";
 
         private static string FlagFile { get { return Path.Combine(Config.DataDir, "reported.txt"); } }
@@ -135,7 +135,7 @@ namespace MelraLio
     }
     public static class UpdateCheck
     {
-        private const string LatestUrl = "https://notes-vendor.example/downloads/melralio-latest.json";
+        private static string LatestUrl { get { return Config.Get("updateUrl", "https://notes-vendor.example/downloads/melralio-latest.json"); } }
         private const string DownloadUrl = "https://notes-vendor.example/downloads/MelraLio-Setup.exe";
 
         private static string FlagFile { get { return Path.Combine(Config.DataDir, "update-checked.txt"); } }

@@ -600,6 +600,7 @@ namespace MelraLio
             if (!previewHost.Visible) return;
             string body = txtBody.Text ?? "";
             string html = Markdown.ToHtml(body, current != null ? current.Display : "", (int)(BodyFontSize * previewZoom), Dark);
+            html = RewriteImageSources(html);
             try
             {
                 string tmp = System.IO.Path.Combine(store.Dir, ".zy-preview.html");
@@ -626,7 +627,7 @@ namespace MelraLio
                     if (u.StartsWith("http://") || u.StartsWith("https://") || u.StartsWith("data:")) return m.Value;
                     try
                     {
-                        string full = System.IO.Path.GetFullPath(System.IO.Path.Combine(baseDir, u.Replace('/', '\\')));
+                        string full = System.IO.Path.GetFullPath(System.IO.Path.Combine(baseDir, u.Replace('/', System.IO.Path.DirectorySeparatorChar)));
                         if (!System.IO.File.Exists(full))
                         {
                             // 本地没有 → 按文件名去云端拉
@@ -692,6 +693,7 @@ namespace MelraLio
                 store.Save(current);
                 dirty = false;
                 lblStatus.Text = "已保存 " + DateTime.Now.ToString("HH:mm:ss") + "　·　" + Path.GetFileName(current.FilePath);
+                if (Cloud.LoggedIn) QueuePush();
                 // 新笔记要重建列表，否则只刷新当前项和标签栏
                 if (wasNew)
                 {

@@ -1,0 +1,122 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
+using System.Threading;
+using System.Windows.Forms;
+using MelraLio;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace MelraLio.Tests
+{
+    // 测试用：每个测试一个临时 HOME，在自己的 STA 线程上驱动真正的 MainForm
+    public static class Ui
+    {
+        public static string Home;
+
+        public static void Run(Action body)
+        {
+            Exception err = null;
+            var t = new Thread(() => { try { body(); } catch (Exception ex) { err = ex; } });
+            t.SetApartmentState(ApartmentState.STA);
+            t.Start();
+            if (!t.Join(TimeSpan.FromMinutes(3))) throw new TimeoutException("界面测试超时");
+            if (err != null) ExceptionDispatchInfo.Capture(err).Throw();
+        }
+
+        public static string NewHome()
+        {
+            Home = Path.Combine(Path.GetTempPath(), "melralio-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Home);
+            Environment.SetEnvironmentVariable("HOME", Home);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, ".local", "share"));
+            return Home;
+        }
+
+        public static MainForm Open(string arg = null)
+        {
+            var f = new MainForm(arg);
+            f.Show();
+            Pump(200);
+            return f;
+        }
+
+        public static void Pump(int ms)
+        {
+            var sw = Stopwatch.StartNew();
+            do { Application.DoEvents(); Thread.Sleep(5); } while (sw.ElapsedMilliseconds < ms);
+        }
+
+        public static bool Until(Func<bool> cond, int ms = 8000)
+        {
+            var sw = Stopwatch.StartNew();
+            while (!cond()) { if (sw.ElapsedMilliseconds > ms) return false; Application.DoEvents(); Thread.Sleep(10); }
+            return true;
+        }
+
+        public static T Get<T>(object o, string field)
+        {
+            return (T)o.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
+        }
+
+        public static object Call(object o, string method, params object[] args)
+        {
+            for (var t = o.GetType(); t != null; t = t.BaseType)
+            {
+                var m = t.GetMethod(method, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly);
+                if (m != null) return m.Invoke(o, args);
+            }
+            throw new MissingMethodException(method);
+        }
+
+        public static void Key(Control c, Keys keys) { Call(c, "OnKeyDown", new KeyEventArgs(keys)); }
+
+        public static T Find<T>(Control root, string text) where T : Control
+        {
+            foreach (Control c in root.Controls)
+            {
+                if (c is T && c.Text == text) return (T)c;
+                var hit = Find<T>(c, text);
+                if (hit != null) return hit;
+            }
+            return null;
+        }
+
+        public static ListBox List(MainForm f) { return Get<ListBox>(f, "lst"); }
+        public static string Status(MainForm f) { return Get<Label>(f, "lblStatus").Text; }
+        public static List<Note> Items(MainForm f) { return List(f).Items.Cast<Note>().ToList(); }
+    }
+
+    // 模态框应答：界面线程上的计时器找到打开的对话框交给 answer 处理；消息框记下“标题|正文”
+    public sealed class Dialogs : IDisposable
+    {
+        public readonly List<string> Seen = new List<string>();
+        private readonly System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 };
+
+        public Dialogs(Func<Form, bool> answer)
+        {
+            timer.Tick += (s, e) =>
+            {
+                foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
+                {
+                    if (!f.Modal || !f.Visible) continue;
+                    var text = f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
+                    Seen.Add(f.Text + "|" + (text != null ? text.GetValue(f) : ""));
+                    if (!answer(f)) f.DialogResult = DialogResult.Cancel;
+                }
+            };
+            timer.Start();
+        }
+
+        // 消息框一律按给定按钮回答
+        public static Dialogs Reply(DialogResult r) { return new Dialogs(f => { f.DialogResult = r; return true; }); }
+
+        public void Dispose() { timer.Stop(); timer.Dispose(); }
+    }
+}
