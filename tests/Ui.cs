@@ -75,7 +75,32 @@ namespace MelraLio.Tests
             throw new MissingMethodException(method);
         }
 
-        public static void Key(Control c, Keys keys) { Call(c, "OnKeyDown", new KeyEventArgs(keys)); }
+        // 按 WinForms 的派发顺序：窗体开了 KeyPreview 就先给窗体，没被处理再给控件
+        public static KeyEventArgs Key(Control c, Keys keys)
+        {
+            var e = new KeyEventArgs(keys);
+            var form = c.FindForm();
+            if (form != null && form != c && form.KeyPreview) Call(form, "OnKeyDown", e);
+            if (!e.Handled) Call(c, "OnKeyDown", e);
+            return e;
+        }
+
+        // 点开着的右键菜单里的一项
+        public static void Menu(string text)
+        {
+            var strips = (List<WeakReference>)typeof(ToolStripManager).GetField("toolstrips", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            var item = strips.Select(w => w.Target as ContextMenuStrip).Where(m => m != null && m.Visible)
+                .SelectMany(m => m.Items.Cast<ToolStripItem>()).First(i => i.Text == text);
+            item.PerformClick();
+        }
+
+        // 新建一个带 front matter 的笔记文件
+        public static Note Write(string title, string tags, string body, DateTime updated)
+        {
+            var n = new Note { Title = title, Tags = tags, Body = body, Updated = updated };
+            new NoteStore(Config.NotesDir).SaveAs(n, "note-" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".md");
+            return n;
+        }
 
         public static T Find<T>(Control root, string text) where T : Control
         {
@@ -93,11 +118,14 @@ namespace MelraLio.Tests
         public static List<Note> Items(MainForm f) { return List(f).Items.Cast<Note>().ToList(); }
     }
 
-    // 模态框应答：界面线程上的计时器找到打开的对话框交给 answer 处理；消息框记下“标题|正文”
+    // 模态框应答：界面线程上的计时器发现打开的对话框，稍后（BeginInvoke）交给 answer 处理，
+    // 这样 answer 里再弹的对话框也能被接住；消息框记下“标题|正文”
     public sealed class Dialogs : IDisposable
     {
         public readonly List<string> Seen = new List<string>();
+        private readonly HashSet<Form> taken = new HashSet<Form>();
         private readonly System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 };
+        private Exception error;
 
         public Dialogs(Func<Form, bool> answer)
         {
@@ -105,10 +133,16 @@ namespace MelraLio.Tests
             {
                 foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
                 {
-                    if (!f.Modal || !f.Visible) continue;
+                    if (!f.Modal || !f.Visible || !taken.Add(f)) continue;
                     var text = f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
                     Seen.Add(f.Text + "|" + (text != null ? text.GetValue(f) : ""));
-                    if (!answer(f)) f.DialogResult = DialogResult.Cancel;
+                    var dlg = f;
+                    f.BeginInvoke(new Action(() =>
+                    {
+                        try { if (answer(dlg)) return; }
+                        catch (Exception ex) { error = ex; }
+                        dlg.DialogResult = DialogResult.Cancel;
+                    }));
                 }
             };
             timer.Start();
@@ -117,6 +151,26 @@ namespace MelraLio.Tests
         // 消息框一律按给定按钮回答
         public static Dialogs Reply(DialogResult r) { return new Dialogs(f => { f.DialogResult = r; return true; }); }
 
-        public void Dispose() { timer.Stop(); timer.Dispose(); }
+        // 文件 / 文件夹对话框：选定 path 后按确定
+        public static Dialogs Pick(string path)
+        {
+            return new Dialogs(f =>
+            {
+                var owner = f.GetType().GetField("owner", BindingFlags.NonPublic | BindingFlags.Instance);
+                object o = owner != null ? owner.GetValue(f) : null;
+                if (o is FileDialog) ((FileDialog)o).FileName = path;
+                else if (o is FolderBrowserDialog) ((FolderBrowserDialog)o).SelectedPath = path;
+                else return false;
+                f.DialogResult = DialogResult.OK;
+                return true;
+            });
+        }
+
+        public void Dispose()
+        {
+            timer.Stop();
+            timer.Dispose();
+            if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
+        }
     }
 }

@@ -1097,7 +1097,7 @@ namespace MelraLio
                 NewNote();
                 e.SuppressKeyPress = true;
             }
-            else if (e.Control && e.KeyCode == Keys.F)
+            else if (e.Control && e.KeyCode == Keys.F && !txtBody.Focused)   // 正文里的 Ctrl+F 留给文内查找
             {
                 txtSearch.Focus();
                 txtSearch.SelectAll();

@@ -1,0 +1,58 @@
+using System;
+using System.IO;
+using Xunit;
+
+namespace MelraLio.Tests
+{
+    public class NoteStoreTests
+    {
+        private static NoteStore Store() { return new NoteStore(Path.Combine(Ui.NewHome(), "notes")); }
+
+        [Fact]
+        public void NoteFileRoundTripKeepsBodyAsTyped()
+        {
+            var store = Store();
+            string body = "---\n\n# 标题: 带冒号\r\n\n---\n正文\n";
+            var n = new Note { Title = "a: b", Tags = "x，y", Body = body, Pinned = 1, IsNew = true };
+            store.Save(n);
+            string key = Path.GetFileName(n.FilePath);
+            Assert.False(n.IsNew);
+            store.Save(n);
+            Assert.Equal(key, Path.GetFileName(n.FilePath));   // 文件名不再变
+            var back = NoteStore.Load(n.FilePath);
+            Assert.Equal("a: b", back.Title);
+            Assert.Equal("x，y", back.Tags);
+            Assert.Equal(body, back.Body);
+            Assert.Equal(1, back.Pinned);
+            Assert.Single(store.LoadAll());
+
+            var pulled = new Note { Title = "云端", Body = "b", Updated = new DateTime(2025, 5, 6, 7, 8, 9) };
+            store.SaveAs(pulled, "remote.md");
+            Assert.Equal(pulled.Updated, NoteStore.Load(Path.Combine(store.Dir, "remote.md")).Updated);
+        }
+
+        [Fact]
+        public void PlainFileLoadsAsBody()
+        {
+            string p = Path.Combine(Ui.NewHome(), "plain.txt");
+            File.WriteAllText(p, "---\n不是 front matter，没有结束行\n");
+            var n = NoteStore.Load(p);
+            Assert.Equal("", n.Title);
+            Assert.Equal("", n.Tags);
+            Assert.Equal("---\n不是 front matter，没有结束行\n", n.Body);
+            Assert.Equal(File.GetLastWriteTime(p), n.Updated);
+        }
+
+        [Fact]
+        public void MatchesTitleTagsOrBodyIgnoringCase()
+        {
+            var n = new Note { Title = "Weekly", Tags = "工作", Body = "Release NOTES" };
+            Assert.True(NoteStore.Matches(n, ""));
+            Assert.True(NoteStore.Matches(n, "weEK"));
+            Assert.True(NoteStore.Matches(n, "工作"));
+            Assert.True(NoteStore.Matches(n, "notes"));
+            Assert.False(NoteStore.Matches(n, "生活"));
+            Assert.True(NoteStore.Matches(new Note { Title = "x" }, "x"));
+        }
+    }
+}
