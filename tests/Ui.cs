@@ -62,7 +62,11 @@ namespace MelraLio.Tests
 
         public static T Get<T>(object o, string field)
         {
-            return (T)o.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
+            for (var t = o.GetType(); ; t = t.BaseType)
+            {
+                var fi = t.GetField(field, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly);
+                if (fi != null) return (T)fi.GetValue(o);
+            }
         }
 
         public static object Call(object o, string method, params object[] args)
@@ -151,17 +155,17 @@ namespace MelraLio.Tests
         // 消息框一律按给定按钮回答
         public static Dialogs Reply(DialogResult r) { return new Dialogs(f => { f.DialogResult = r; return true; }); }
 
-        // 文件 / 文件夹对话框：选定 path 后按确定
+        // 文件 / 文件夹对话框：填上 path，按对话框自己的确定
         public static Dialogs Pick(string path)
         {
             return new Dialogs(f =>
             {
                 var owner = f.GetType().GetField("owner", BindingFlags.NonPublic | BindingFlags.Instance);
                 object o = owner != null ? owner.GetValue(f) : null;
-                if (o is FileDialog) ((FileDialog)o).FileName = path;
+                if (o is FileDialog) Ui.Get<ComboBox>(o, "fileNameComboBox").Text = path;
                 else if (o is FolderBrowserDialog) ((FolderBrowserDialog)o).SelectedPath = path;
                 else return false;
-                f.DialogResult = DialogResult.OK;
+                Ui.Get<Button>(o, o is FileDialog ? "openSaveButton" : "okButton").PerformClick();
                 return true;
             });
         }

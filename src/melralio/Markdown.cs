@@ -1,4 +1,3 @@
-using System.Net;
 using Markdig;
 
 namespace MelraLio
@@ -14,7 +13,7 @@ namespace MelraLio
             string fg = dark ? "#e3e3e3" : "#202020", bg = dark ? "#1e1f22" : "#ffffff";
             string code = dark ? "#2b2d31" : "#f4f4f5", link = dark ? "#8ab4ff" : "#2563eb", line = dark ? "#3a3c42" : "#e8e8ea";
             return "<!DOCTYPE html>\n<html>\n<head>\n<meta charset=\"utf-8\">\n<meta http-equiv=\"X-UA-Compatible\" content=\"IE=edge\">\n"
-                + "<title>" + WebUtility.HtmlEncode(title ?? "") + "</title>\n<style>\n"
+                + "<title>" + (title ?? "").Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;") + "</title>\n<style>\n"
                 + "body{font-family:\"Microsoft YaHei UI\",\"Microsoft YaHei\",sans-serif;font-size:" + fontSize + "px;line-height:1.7;color:" + fg + ";background:" + bg + ";margin:18px 24px;}\n"
                 + "a{color:" + link + ";}\n"
                 + "code,pre{font-family:Consolas,monospace;background:" + code + ";border-radius:4px;}\n"
