@@ -133,10 +133,10 @@ namespace MelraLio.Tests
                         if (dlg.Text == "回收站")
                         {
                             var lst = Ui.Find<ListBox>(dlg, "");
-                            Assert.Equal(1, lst.Items.Count);
+                            Assert.Single(lst.Items);
                             lst.SelectedIndex = 0;
                             Ui.Find<Button>(dlg, "恢复选中").PerformClick();
-                            Assert.Equal(0, lst.Items.Count);
+                            Assert.Empty(lst.Items);
                             dlg.Close();
                         }
                         else dlg.DialogResult = DialogResult.OK;

@@ -117,6 +117,19 @@ namespace MelraLio.Tests
             return null;
         }
 
+        // 在本机空闲端口上起 stubs/CloudServer 替身
+        public static CloudServer.Server Server(string version, out string url)
+        {
+            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            var server = new CloudServer.Server(port, version);
+            server.Start();
+            url = "http://127.0.0.1:" + port;
+            return server;
+        }
+
         public static ListBox List(MainForm f) { return Get<ListBox>(f, "lst"); }
         public static string Status(MainForm f) { return Get<Label>(f, "lblStatus").Text; }
         public static List<Note> Items(MainForm f) { return List(f).Items.Cast<Note>().ToList(); }
@@ -156,19 +169,18 @@ namespace MelraLio.Tests
         public static Dialogs Reply(DialogResult r) { return new Dialogs(f => { f.DialogResult = r; return true; }); }
 
         // 文件 / 文件夹对话框：填上 path，按对话框自己的确定
-        public static Dialogs Pick(string path)
+        public static bool PickIn(Form f, string path)
         {
-            return new Dialogs(f =>
-            {
-                var owner = f.GetType().GetField("owner", BindingFlags.NonPublic | BindingFlags.Instance);
-                object o = owner != null ? owner.GetValue(f) : null;
-                if (o is FileDialog) Ui.Get<ComboBox>(o, "fileNameComboBox").Text = path;
-                else if (o is FolderBrowserDialog) ((FolderBrowserDialog)o).SelectedPath = path;
-                else return false;
-                Ui.Get<Button>(o, o is FileDialog ? "openSaveButton" : "okButton").PerformClick();
-                return true;
-            });
+            var owner = f.GetType().GetField("owner", BindingFlags.NonPublic | BindingFlags.Instance);
+            object o = owner != null ? owner.GetValue(f) : null;
+            if (o is FileDialog) Ui.Get<ComboBox>(o, "fileNameComboBox").Text = path;
+            else if (o is FolderBrowserDialog) ((FolderBrowserDialog)o).SelectedPath = path;
+            else return false;
+            Ui.Get<Button>(o, o is FileDialog ? "openSaveButton" : "okButton").PerformClick();
+            return true;
         }
+
+        public static Dialogs Pick(string path) { return new Dialogs(f => PickIn(f, path)); }
 
         public void Dispose()
         {
