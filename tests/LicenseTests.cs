@@ -4,6 +4,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Windows.Forms;
 using Xunit;
+using static MelraLio.Tests.Ui;
 
 namespace MelraLio.Tests
 {
@@ -17,67 +18,61 @@ namespace MelraLio.Tests
         [Fact]
         public void ExpiredTrialAsksForCodeRefusesWrongOnesAndBlocksNew()
         {
-            Ui.Run(() =>
+            NewHome();
+            Record(DateTime.UtcNow.AddDays(-31), DateTime.UtcNow.AddDays(-1));
+            string signedElsewhere;
+            using (var rsa = new RSACryptoServiceProvider(2048))
+                signedElsewhere = Convert.ToBase64String(rsa.SignData(Encoding.UTF8.GetBytes(License.MachineCode), "SHA256"), Base64FormattingOptions.InsertLineBreaks);
+            var said = new StringBuilder();
+            using (var d = new Dialogs(dlg =>
             {
-                Ui.NewHome();
-                Record(DateTime.UtcNow.AddDays(-31), DateTime.UtcNow.AddDays(-1));
-                string signedElsewhere;
-                using (var rsa = new RSACryptoServiceProvider(2048))
-                    signedElsewhere = Convert.ToBase64String(rsa.SignData(Encoding.UTF8.GetBytes(License.MachineCode), "SHA256"), Base64FormattingOptions.InsertLineBreaks);
-                var said = new StringBuilder();
-                using (var d = new Dialogs(dlg =>
+                if (!(dlg is ActivationForm)) { dlg.DialogResult = DialogResult.OK; return true; }
+                said.Append(Find<Label>(dlg, "30 天试用已结束。输入激活码后可继续使用。") != null ? "到期|" : "?|");
+                said.Append(Find<TextBox>(dlg, License.MachineCode) != null ? "机器码|" : "?|");
+                var code = Box(dlg, "txtCode");
+                foreach (string c in new[] { "", "不是激活码", signedElsewhere })
                 {
-                    if (!(dlg is ActivationForm)) { dlg.DialogResult = DialogResult.OK; return true; }
-                    said.Append(Ui.Find<Label>(dlg, "30 天试用已结束。输入激活码后可继续使用。") != null ? "到期|" : "?|");
-                    said.Append(Ui.Find<TextBox>(dlg, License.MachineCode) != null ? "机器码|" : "?|");
-                    var code = Ui.Get<TextBox>(dlg, "txtCode");
-                    foreach (string c in new[] { "", "不是激活码", signedElsewhere })
-                    {
-                        code.Text = c;
-                        Ui.Find<Button>(dlg, "激活").PerformClick();
-                        said.Append(Ui.Get<Label>(dlg, "lblMsg").Text).Append('|');
-                    }
-                    Ui.Find<Button>(dlg, "稍后").PerformClick();
-                    return true;
-                }))
-                using (var f = Ui.Open())
-                {
-                    Assert.True(Ui.Until(() => d.Seen.Count == 1));
-                    Assert.Equal("到期|机器码|请输入激活码。|激活码格式不对，请完整复制客服发来的激活码。|激活码与本机机器码不匹配，请确认发给客服的是本机的机器码。|", said.ToString());
-                    Assert.Contains("未激活", Ui.Status(f));
-                    Ui.Get<Button>(f, "btnNew").PerformClick();
-                    Assert.Equal(2, d.Seen.Count);
-                    Assert.Single(Directory.GetFiles(Config.NotesDir, "*.md"));
-                    Assert.Equal(LicenseState.TrialExpired, License.Evaluate().State);
+                    code.Text = c;
+                    Press(dlg, "激活");
+                    said.Append(Get<Label>(dlg, "lblMsg").Text).Append('|');
                 }
-            });
+                Press(dlg, "稍后");
+                return true;
+            }))
+            using (var f = Open())
+            {
+                Assert.True(Until(() => d.Seen.Count == 1));
+                Assert.Equal("到期|机器码|请输入激活码。|激活码格式不对，请完整复制客服发来的激活码。|激活码与本机机器码不匹配，请确认发给客服的是本机的机器码。|", said.ToString());
+                Assert.Contains("未激活", Status(f));
+                Click(f, "btnNew");
+                Assert.Equal(2, d.Seen.Count);
+                Assert.Single(Directory.GetFiles(Config.NotesDir, "*.md"));
+                Assert.Equal(LicenseState.TrialExpired, License.Evaluate().State);
+            }
         }
 
         [Fact]
         public void ClockSetBackIsDetected()
         {
-            Ui.Run(() =>
+            NewHome();
+            Record(DateTime.UtcNow.AddDays(-3), DateTime.UtcNow.AddDays(2));
+            string text = null;
+            using (var d = new Dialogs(dlg =>
             {
-                Ui.NewHome();
-                Record(DateTime.UtcNow.AddDays(-3), DateTime.UtcNow.AddDays(2));
-                string text = null;
-                using (var d = new Dialogs(dlg =>
-                {
-                    text = Ui.Find<Label>(dlg, "检测到系统时间异常。请先校正系统时间，或输入激活码。") != null ? "时间异常" : "?";
-                    dlg.Close();
-                    return true;
-                }))
-                using (var f = Ui.Open())
-                {
-                    Assert.True(Ui.Until(() => text != null));
-                    Assert.Equal("时间异常", text);
-                    Assert.Equal(LicenseState.ClockTampered, License.Evaluate().State);
-                }
-                Record(DateTime.UtcNow.AddDays(-3), DateTime.UtcNow.AddDays(-2));
-                var s = License.Evaluate();
-                Assert.Equal(LicenseState.TrialValid, s.State);
-                Assert.Equal(27, s.DaysLeft);
-            });
+                text = Find<Label>(dlg, "检测到系统时间异常。请先校正系统时间，或输入激活码。") != null ? "时间异常" : "?";
+                dlg.Close();
+                return true;
+            }))
+            using (var f = Open())
+            {
+                Assert.True(Until(() => text != null));
+                Assert.Equal("时间异常", text);
+                Assert.Equal(LicenseState.ClockTampered, License.Evaluate().State);
+            }
+            Record(DateTime.UtcNow.AddDays(-3), DateTime.UtcNow.AddDays(-2));
+            var s = License.Evaluate();
+            Assert.Equal(LicenseState.TrialValid, s.State);
+            Assert.Equal(27, s.DaysLeft);
         }
     }
 }

@@ -1,12 +1,13 @@
 using System;
 using System.IO;
 using Xunit;
+using static MelraLio.Tests.Ui;
 
 namespace MelraLio.Tests
 {
     public class NoteStoreTests
     {
-        private static NoteStore Store() { return new NoteStore(Path.Combine(Ui.NewHome(), "notes")); }
+        private static NoteStore Store() { return new NoteStore(Path.Combine(NewHome(), "notes")); }
 
         [Fact]
         public void NoteFileRoundTripKeepsBodyAsTyped()
@@ -34,7 +35,7 @@ namespace MelraLio.Tests
         [Fact]
         public void PlainFileLoadsAsBody()
         {
-            string p = Path.Combine(Ui.NewHome(), "plain.txt");
+            string p = Path.Combine(NewHome(), "plain.txt");
             File.WriteAllText(p, "---\n不是 front matter，没有结束行\n");
             var n = NoteStore.Load(p);
             Assert.Equal("", n.Title);

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
+using static MelraLio.Tests.Ui;
 
 namespace MelraLio.Tests
 {
@@ -13,71 +14,65 @@ namespace MelraLio.Tests
         [Fact]
         public void SettingsApplyOnOkAndNotOnCancel()
         {
-            Ui.Run(() =>
+            NewHome();
+            string other = Path.Combine(Home, "别的目录");
+            Directory.CreateDirectory(other);
+            File.WriteAllText(Path.Combine(other, "旧笔记.md"), "从别处来的");
+            string start = null;
+            using (var f = Open())
             {
-                Ui.NewHome();
-                string other = Path.Combine(Ui.Home, "别的目录");
-                Directory.CreateDirectory(other);
-                File.WriteAllText(Path.Combine(other, "旧笔记.md"), "从别处来的");
-                string start = null;
-                using (var f = Ui.Open())
+                string oldDir = Config.NotesDir;
+                using (new Dialogs(dlg =>
                 {
-                    string oldDir = Config.NotesDir;
-                    using (new Dialogs(dlg =>
-                    {
-                        if (Dialogs.PickIn(dlg, other)) return true;
-                        var num = Ui.Get<NumericUpDown>(dlg, "numFont");
-                        var dark = Ui.Get<CheckBox>(dlg, "chkDark");
-                        start = num.Value + "|" + dark.Checked + "|" + Ui.Get<TextBox>(dlg, "txtDir").Text;
-                        num.Value = 20;
-                        dark.Checked = true;
-                        Ui.Find<Button>(dlg, "浏览…").PerformClick();
-                        Ui.Find<Button>(dlg, "确定").PerformClick();
-                        return true;
-                    }))
-                        Ui.Get<Button>(f, "btnSettings").PerformClick();
-                    Assert.Equal("15|False|" + oldDir, start);
-                    Assert.Equal(other, Config.NotesDir);
-                    Assert.Equal("dark", Config.Get("theme", ""));
-                    var body = Ui.Get<TextBox>(f, "txtBody");
-                    Assert.Equal(17f, body.Font.Size);
-                    Assert.Equal(Color.FromArgb(30, 31, 34), body.BackColor);
-                    Assert.Equal("从别处来的", Ui.Items(f).Single().Body);
+                    if (Dialogs.PickIn(dlg, other)) return true;
+                    var num = Get<NumericUpDown>(dlg, "numFont");
+                    var dark = Get<CheckBox>(dlg, "chkDark");
+                    start = num.Value + "|" + dark.Checked + "|" + Box(dlg, "txtDir").Text;
+                    num.Value = 20;
+                    dark.Checked = true;
+                    Press(dlg, "浏览…");
+                    Press(dlg, "确定");
+                    return true;
+                }))
+                    Click(f, "btnSettings");
+                Assert.Equal("15|False|" + oldDir, start);
+                Assert.Equal(other, Config.NotesDir);
+                Assert.Equal("dark", Config.Get("theme", ""));
+                var body = Box(f, "txtBody");
+                Assert.Equal(17f, body.Font.Size);
+                Assert.Equal(Color.FromArgb(30, 31, 34), body.BackColor);
+                Assert.Equal("从别处来的", Items(f).Single().Body);
 
-                    using (new Dialogs(dlg => { Ui.Get<NumericUpDown>(dlg, "numFont").Value = 11; Ui.Find<Button>(dlg, "取消").PerformClick(); return true; }))
-                        Ui.Get<Button>(f, "btnSettings").PerformClick();
-                    Assert.Equal(20, Config.GetInt("fontSize", 0));
-                }
-            });
+                using (new Dialogs(dlg => { Get<NumericUpDown>(dlg, "numFont").Value = 11; Press(dlg, "取消"); return true; }))
+                    Click(f, "btnSettings");
+                Assert.Equal(20, Config.GetInt("fontSize", 0));
+            }
         }
 
         [Fact]
         public void CheckForUpdatesByHand()
         {
-            Ui.Run(() =>
+            NewHome();
+            string newer, same;
+            var s1 = Server("9.0.0", out newer);
+            var s2 = Server("1.0.0.0", out same);
+            using (var d = new Dialogs(dlg =>
             {
-                Ui.NewHome();
-                string newer, same;
-                var s1 = Ui.Server("9.0.0", out newer);
-                var s2 = Ui.Server("1.0.0.0", out same);
-                using (var d = new Dialogs(dlg =>
+                if (!(dlg is SettingsForm)) { dlg.DialogResult = DialogResult.Cancel; return true; }
+                foreach (string url in new[] { newer + "/update.json", same + "/update.json", "http://127.0.0.1:1/update.json" })
                 {
-                    if (!(dlg is SettingsForm)) { dlg.DialogResult = DialogResult.Cancel; return true; }
-                    foreach (string url in new[] { newer + "/update.json", same + "/update.json", "http://127.0.0.1:1/update.json" })
-                    {
-                        Config.Set("updateUrl", url);
-                        Ui.Find<Button>(dlg, "检查更新").PerformClick();
-                    }
-                    dlg.Close();
-                    return true;
-                }))
-                using (var f = Ui.Open())
-                {
-                    Ui.Get<Button>(f, "btnSettings").PerformClick();
-                    Assert.Equal(new[] { "检查更新|发现新版本 v9.0.0（当前 v1.0.0.0）。\n\n现在去下载？", "检查更新|已是最新版本 v1.0.0.0。", "检查更新|检查更新失败，请稍后再试（可能是网络问题）。" }, d.Seen.Skip(1));
+                    Config.Set("updateUrl", url);
+                    Press(dlg, "检查更新");
                 }
-                s1.Stop(); s2.Stop();
-            });
+                dlg.Close();
+                return true;
+            }))
+            using (var f = Open())
+            {
+                Click(f, "btnSettings");
+                Assert.Equal(new[] { "检查更新|发现新版本 v9.0.0（当前 v1.0.0.0）。\n\n现在去下载？", "检查更新|已是最新版本 v1.0.0.0。", "检查更新|检查更新失败，请稍后再试（可能是网络问题）。" }, d.Seen.Skip(1));
+            }
+            s1.Stop(); s2.Stop();
         }
 
         // 跑一遍真正的 Program.Main，窗口出来、done() 成立后关掉
@@ -97,33 +92,30 @@ namespace MelraLio.Tests
         [Fact]
         public void DailyReportAndSilentUpdateCheck()
         {
-            Ui.Run(() =>
+            NewHome();
+            string newer, same;
+            var s1 = Server("9.0.0", out newer);
+            var s2 = Server("1.0.0.0", out same);
+            Config.Set("reportUrl", newer + "/device");
+            Config.Set("updateUrl", newer + "/update.json");
+            using (var d = Dialogs.Reply(DialogResult.Cancel))
             {
-                Ui.NewHome();
-                string newer, same;
-                var s1 = Ui.Server("9.0.0", out newer);
-                var s2 = Ui.Server("1.0.0.0", out same);
-                Config.Set("reportUrl", newer + "/device");
-                Config.Set("updateUrl", newer + "/update.json");
-                using (var d = Dialogs.Reply(DialogResult.Cancel))
-                {
-                    StartProgram(d, () => s1.Reports.Count == 1 && d.Seen.Count == 1 && File.Exists(Path.Combine(Config.DataDir, "reported.txt")));
-                    Assert.Contains("\"machine\":\"" + License.MachineCode + "\",\"version\":\"1.0.0.0\"", s1.Reports[0]);
-                    Assert.Contains("\"product\":\"melralio\"", s1.Reports[0]);
-                    Assert.StartsWith("发现新版本|展翼笔记有新版本 v9.0.0", d.Seen[0]);
+                StartProgram(d, () => s1.Reports.Count == 1 && d.Seen.Count == 1 && File.Exists(Path.Combine(Config.DataDir, "reported.txt")));
+                Assert.Contains("\"machine\":\"" + License.MachineCode + "\",\"version\":\"1.0.0.0\"", s1.Reports[0]);
+                Assert.Contains("\"product\":\"melralio\"", s1.Reports[0]);
+                Assert.StartsWith("发现新版本|展翼笔记有新版本 v9.0.0", d.Seen[0]);
 
-                    StartProgram(d, () => false);   // 同一天再开：不上报、不检查
-                    Assert.Single(s1.Reports);
-                    Assert.Equal(1, s1.UpdateRequests);
+                StartProgram(d, () => false);   // 同一天再开：不上报、不检查
+                Assert.Single(s1.Reports);
+                Assert.Equal(1, s1.UpdateRequests);
 
-                    File.Delete(Path.Combine(Config.DataDir, "update-checked.txt"));
-                    Config.Set("updateUrl", same + "/update.json");
-                    StartProgram(d, () => s2.UpdateRequests == 1);
-                    Ui.Pump(300);
-                    Assert.Single(d.Seen);   // 不是新版本就不弹窗
-                }
-                s1.Stop(); s2.Stop();
-            });
+                File.Delete(Path.Combine(Config.DataDir, "update-checked.txt"));
+                Config.Set("updateUrl", same + "/update.json");
+                StartProgram(d, () => s2.UpdateRequests == 1);
+                Pump(300);
+                Assert.Single(d.Seen);   // 不是新版本就不弹窗
+            }
+            s1.Stop(); s2.Stop();
         }
     }
 }

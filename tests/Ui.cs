@@ -14,24 +14,14 @@ using Xunit;
 
 namespace MelraLio.Tests
 {
-    // 测试用：每个测试一个临时 HOME，在自己的 STA 线程上驱动真正的 MainForm
+    // 测试用：每个测试一个临时 HOME，驱动真正的 MainForm
     public static class Ui
     {
         public static string Home;
 
-        public static void Run(Action body)
+        public static string NewHome(string home = null)
         {
-            Exception err = null;
-            var t = new Thread(() => { try { body(); } catch (Exception ex) { err = ex; } });
-            t.SetApartmentState(ApartmentState.STA);
-            t.Start();
-            if (!t.Join(TimeSpan.FromMinutes(3))) throw new TimeoutException("界面测试超时");
-            if (err != null) ExceptionDispatchInfo.Capture(err).Throw();
-        }
-
-        public static string NewHome()
-        {
-            Home = Path.Combine(Path.GetTempPath(), "melralio-test-" + Guid.NewGuid().ToString("N"));
+            Home = home ?? Path.Combine(Path.GetTempPath(), "melralio-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Home);
             Environment.SetEnvironmentVariable("HOME", Home);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
@@ -79,14 +69,17 @@ namespace MelraLio.Tests
             throw new MissingMethodException(method);
         }
 
+        public static void Click(object form, string button) { Get<Button>(form, button).PerformClick(); }
+        public static void Press(Control root, string text) { Find<Button>(root, text).PerformClick(); }
+        public static TextBox Box(object form, string name) { return Get<TextBox>(form, name); }
+
         // 按 WinForms 的派发顺序：窗体开了 KeyPreview 就先给窗体，没被处理再给控件
-        public static KeyEventArgs Key(Control c, Keys keys)
+        public static void Key(Control c, Keys keys)
         {
             var e = new KeyEventArgs(keys);
             var form = c.FindForm();
             if (form != null && form != c && form.KeyPreview) Call(form, "OnKeyDown", e);
             if (!e.Handled) Call(c, "OnKeyDown", e);
-            return e;
         }
 
         // 点开着的右键菜单里的一项
@@ -176,7 +169,7 @@ namespace MelraLio.Tests
             if (o is FileDialog) Ui.Get<ComboBox>(o, "fileNameComboBox").Text = path;
             else if (o is FolderBrowserDialog) ((FolderBrowserDialog)o).SelectedPath = path;
             else return false;
-            Ui.Get<Button>(o, o is FileDialog ? "openSaveButton" : "okButton").PerformClick();
+            Ui.Click(o, o is FileDialog ? "openSaveButton" : "okButton");
             return true;
         }
 
