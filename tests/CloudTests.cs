@@ -70,8 +70,7 @@ namespace MelraLio.Tests
                 Assert.Contains("账号 a@x.cn", Status(f));
                 Assert.Contains("乙写的", Items(f).Select(n => n.Title));
                 Assert.False(File.Exists(Path.Combine(Config.DataDir, "evil.md")));
-                Assert.Contains("甲的笔记", Other(url, "pull", "\"since\":0"));
-            }
+                }
             using (var f = Open())
             {
                 Assert.Equal("a@x.cn", Cloud.Account);

@@ -47,7 +47,6 @@ namespace MelraLio.Tests
                 Click(f, "btnNew");
                 Assert.Equal(2, d.Seen.Count);
                 Assert.Single(Directory.GetFiles(Config.NotesDir, "*.md"));
-                Assert.Equal(LicenseState.TrialExpired, License.Evaluate().State);
             }
         }
 

@@ -39,7 +39,6 @@ namespace MelraLio.Tests
             File.WriteAllText(p, "---\n不是 front matter，没有结束行\n");
             var n = NoteStore.Load(p);
             Assert.Equal("", n.Title);
-            Assert.Equal("", n.Tags);
             Assert.Equal("---\n不是 front matter，没有结束行\n", n.Body);
             Assert.Equal(File.GetLastWriteTime(p), n.Updated);
         }

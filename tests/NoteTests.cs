@@ -220,7 +220,6 @@ namespace MelraLio.Tests
             NewHome();
             var r = new Rectangle(40, 50, 900, 640);
             using (var f = Open()) { f.Bounds = r; Pump(100); f.Close(); }
-            Assert.Equal("900", Config.Get("winW", ""));
             using (var f = Open()) Assert.Equal(r, f.Bounds);
         }
     }

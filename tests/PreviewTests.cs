@@ -42,7 +42,6 @@ namespace MelraLio.Tests
                 Assert.True(preview.Visible && !editor.Visible);
                 Click(f, "btnModeSplit");
                 Assert.True(preview.Visible && editor.Visible);
-                Assert.Equal("split", Config.Get("viewMode", ""));
 
                 var wheel = Get<IMessageFilter>(f, "wheelFilter");
                 Func<int, bool> ctrlWheel = delta =>

@@ -75,15 +75,16 @@ namespace MelraLio.Tests
             s1.Stop(); s2.Stop();
         }
 
-        // 跑一遍真正的 Program.Main，窗口出来、done() 成立后关掉
-        private static void StartProgram(Dialogs d, Func<bool> done)
+        // 跑一遍真正的 Program.Main：至少 1.5 秒、done 成立后关掉主窗口（最多 8 秒）
+        private static void StartProgram(Func<bool> done)
         {
             var timer = new System.Windows.Forms.Timer { Interval = 100 };
             var waited = System.Diagnostics.Stopwatch.StartNew();
             timer.Tick += (s, e) =>
             {
-                var main = Application.OpenForms.OfType<MainForm>().FirstOrDefault();
-                if (main != null && (done() || waited.ElapsedMilliseconds > 8000)) { timer.Stop(); main.Close(); }
+                if (waited.ElapsedMilliseconds < 1500 || !done() && waited.ElapsedMilliseconds < 8000) return;
+                timer.Stop();
+                Dialogs.OpenForms().OfType<MainForm>().Single().Close();
             };
             timer.Start();
             typeof(MainForm).Assembly.GetType("MelraLio.Program").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new string[0] });
@@ -93,27 +94,32 @@ namespace MelraLio.Tests
         public void DailyReportAndSilentUpdateCheck()
         {
             NewHome();
-            string newer, same;
-            var s1 = Server("9.0.0", out newer);
-            var s2 = Server("1.0.0.0", out same);
-            Config.Set("reportUrl", newer + "/device");
-            Config.Set("updateUrl", newer + "/update.json");
+            string same, newer;
+            var s1 = Server("1.0.0.0", out same);
+            var s2 = Server("9.0.0", out newer);
+            Config.Set("reportUrl", same + "/device");
+            Config.Set("updateUrl", same + "/update.json");
             using (var d = Dialogs.Reply(DialogResult.Cancel))
             {
-                StartProgram(d, () => s1.Reports.Count == 1 && d.Seen.Count == 1 && File.Exists(Path.Combine(Config.DataDir, "reported.txt")));
+                StartProgram(() => s1.Reports.Count == 1 && s1.UpdateRequests == 1);
                 Assert.Contains("\"machine\":\"" + License.MachineCode + "\",\"version\":\"1.0.0.0\"", s1.Reports[0]);
                 Assert.Contains("\"product\":\"melralio\"", s1.Reports[0]);
-                Assert.StartsWith("发现新版本|展翼笔记有新版本 v9.0.0", d.Seen[0]);
-
-                StartProgram(d, () => false);   // 同一天再开：不上报、不检查
+                Assert.True(File.Exists(Path.Combine(Config.DataDir, "reported.txt")));
+                StartProgram(() => true);   // 同一天再开：不上报、不检查
                 Assert.Single(s1.Reports);
                 Assert.Equal(1, s1.UpdateRequests);
+                Assert.Empty(d.Seen);   // 不是新版本就不弹窗
+            }
 
-                File.Delete(Path.Combine(Config.DataDir, "update-checked.txt"));
-                Config.Set("updateUrl", same + "/update.json");
-                StartProgram(d, () => s2.UpdateRequests == 1);
-                Pump(300);
-                Assert.Single(d.Seen);   // 不是新版本就不弹窗
+            // 新版本：主窗口已经开着时，后台检查弹出提示
+            File.Delete(Path.Combine(Config.DataDir, "update-checked.txt"));
+            Config.Set("updateUrl", newer + "/update.json");
+            using (var f = Open())
+            using (var d = Dialogs.Reply(DialogResult.Cancel))
+            {
+                UpdateCheck.MaybeCheckSilent();
+                Assert.True(Until(() => d.Seen.Count == 1 && !Dialogs.OpenForms().Any(x => x.Modal)));
+                Assert.StartsWith("发现新版本|展翼笔记有新版本 v9.0.0", d.Seen[0]);
             }
             s1.Stop(); s2.Stop();
         }

@@ -32,6 +32,8 @@ namespace MelraLio.Tests
         public static MainForm Open(string arg = null)
         {
             var f = new MainForm(arg);
+            // using 只 Dispose 不关窗：停掉它的轮询，免得拖慢后面的测试
+            f.Disposed += (s, e) => Get<System.Windows.Forms.Timer>(f, "autoSyncTimer").Stop();
             f.Show();
             Pump(200);
             return f;
@@ -128,8 +130,7 @@ namespace MelraLio.Tests
         public static List<Note> Items(MainForm f) { return List(f).Items.Cast<Note>().ToList(); }
     }
 
-    // 模态框应答：界面线程上的计时器发现打开的对话框，稍后（BeginInvoke）交给 answer 处理，
-    // 这样 answer 里再弹的对话框也能被接住；消息框记下“标题|正文”
+    // 模态框应答：计时器发现对话框后用 BeginInvoke 交给 answer，answer 里再弹的也接得住；记下“标题|正文”
     public sealed class Dialogs : IDisposable
     {
         public readonly List<string> Seen = new List<string>();
@@ -141,7 +142,7 @@ namespace MelraLio.Tests
         {
             timer.Tick += (s, e) =>
             {
-                foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
+                foreach (Form f in OpenForms())
                 {
                     if (!f.Modal || !f.Visible || !taken.Add(f)) continue;
                     var text = f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
@@ -156,6 +157,13 @@ namespace MelraLio.Tests
                 }
             };
             timer.Start();
+        }
+
+        // 后台线程也会开窗体：列表正被改就等下一轮
+        public static List<Form> OpenForms()
+        {
+            try { return Application.OpenForms.Cast<Form>().ToList(); }
+            catch (InvalidOperationException) { return new List<Form>(); }
         }
 
         // 消息框一律按给定按钮回答
