@@ -12,11 +12,13 @@ namespace MelraLio
         private static Dictionary<string, string> values;
         private static string loadedFrom;
 
+        private static string Root { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "MelraLio"); } }
+
         public static string DataDir
         {
             get
             {
-                string d = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "MelraLio");
+                string d = Root;
                 Directory.CreateDirectory(d);
                 return d;
             }
@@ -34,9 +36,9 @@ namespace MelraLio
             set { Set("notesDir", value); }
         }
 
-        private static string FilePath { get { return Path.Combine(DataDir, "settings.txt"); } }
+        private static string FilePath { get { return Path.Combine(Root, "settings.txt"); } }
 
-        // 数据目录变了（换了 HOME）就重新读
+        // 数据目录变了（换了 HOME）就重新读；只读不建目录，列表重绘时也会调到
         private static Dictionary<string, string> Values()
         {
             string f = FilePath;
@@ -82,7 +84,7 @@ namespace MelraLio
                 d[key] = (value ?? "").Replace("\r", "").Replace("\n", "");
                 var sb = new StringBuilder();
                 foreach (var kv in d) sb.Append(kv.Key).Append('=').Append(kv.Value).Append('\n');
-                try { File.WriteAllText(FilePath, sb.ToString(), new UTF8Encoding(false)); } catch { }
+                try { File.WriteAllText(Path.Combine(DataDir, "settings.txt"), sb.ToString(), new UTF8Encoding(false)); } catch { }
             }
         }
     }
