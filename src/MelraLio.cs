@@ -152,15 +152,16 @@ namespace MelraLio
                 File.WriteAllText(FlagFile, today);
             }
             catch { }
+            var ui = SynchronizationContext.Current;   // 弹窗交回界面线程
             new System.Threading.Thread(delegate()
             {
                 var info = Fetch();
                 if (info == null) return;
-                if (info.Item1 > Current)
+                if (info.Item1 > Current) ui.Post(delegate
                 {
                     var r = MessageBox.Show("展翼笔记有新版本 v" + info.Item1 + "（当前 v" + Current + "）。\n\n现在去下载？安装会覆盖升级，笔记不受影响。", "发现新版本", MessageBoxButtons.OKCancel, MessageBoxIcon.Information);
                     if (r == DialogResult.OK) OpenDownload();
-                }
+                }, null);
             }) { IsBackground = true }.Start();
         }
 

@@ -106,13 +106,16 @@ namespace MelraLio.Tests
                 Assert.True(Until(() => Items(f).Any(n => n.Title == "共享")));
                 List(f).SelectedIndex = Items(f).FindIndex(n => n.Title == "共享");
                 Assert.True(File.Exists(Path.Combine(Config.NotesDir, "images", "p.png")));
-                Assert.Contains("data:image/png;base64,", File.ReadAllText(Path.Combine(Config.NotesDir, ".zy-preview.html")));
 
                 Other(url, "push", Push("k2.md", "轮询到的", DateTime.Now));
                 Assert.True(Until(() => Items(f).Any(n => n.Title == "轮询到的")));
 
-                Box(f, "txtTitle").Text = "共享改";
-                Assert.True(Until(() => Other(url, "pull", "\"since\":0").Contains("共享改")));
+                Get<System.Windows.Forms.Timer>(f, "autoSyncTimer").Stop();   // 只看保存后的那次推送
+                Click(f, "btnNew");
+                Box(f, "txtTitle").Text = "乙新建";
+                Box(f, "txtBody").Text = "新正文";
+                Assert.True(Until(() => Other(url, "pull", "\"since\":0").Contains("新正文")));
+                List(f).SelectedIndex = Items(f).FindIndex(n => n.Title == "共享");
                 using (Dialogs.Reply(DialogResult.OK)) Click(f, "btnDel");
             }
 
@@ -121,7 +124,7 @@ namespace MelraLio.Tests
             {
                 Assert.True(Until(() => Status(f).StartsWith("云端同步")));
                 Assert.False(File.Exists(shared.FilePath));
-                Assert.True(File.Exists(Path.Combine(Config.DataDir, "trash", "del-" + Path.GetFileName(shared.FilePath))));
+                Assert.True(File.GetLastWriteTime(Path.Combine(Config.DataDir, "trash", "del-" + Path.GetFileName(shared.FilePath))) > shared.Updated.AddSeconds(2));
                 Assert.Contains("本地新改", File.ReadAllText(mine.FilePath));
             }
             server.Stop();

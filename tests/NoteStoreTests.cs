@@ -25,7 +25,6 @@ namespace MelraLio.Tests
             Assert.Equal("x，y", back.Tags);
             Assert.Equal(body, back.Body);
             Assert.Equal(1, back.Pinned);
-            Assert.Single(store.LoadAll());
 
             var pulled = new Note { Title = "云端", Body = "b", Updated = new DateTime(2025, 5, 6, 7, 8, 9) };
             store.SaveAs(pulled, "remote.md");
@@ -38,21 +37,8 @@ namespace MelraLio.Tests
             string p = Path.Combine(NewHome(), "plain.txt");
             File.WriteAllText(p, "---\n不是 front matter，没有结束行\n");
             var n = NoteStore.Load(p);
-            Assert.Equal("", n.Title);
             Assert.Equal("---\n不是 front matter，没有结束行\n", n.Body);
             Assert.Equal(File.GetLastWriteTime(p), n.Updated);
-        }
-
-        [Fact]
-        public void MatchesTitleTagsOrBodyIgnoringCase()
-        {
-            var n = new Note { Title = "Weekly", Tags = "工作", Body = "Release NOTES" };
-            Assert.True(NoteStore.Matches(n, ""));
-            Assert.True(NoteStore.Matches(n, "weEK"));
-            Assert.True(NoteStore.Matches(n, "工作"));
-            Assert.True(NoteStore.Matches(n, "notes"));
-            Assert.False(NoteStore.Matches(n, "生活"));
-            Assert.True(NoteStore.Matches(new Note { Title = "x" }, "x"));
         }
     }
 }

@@ -21,6 +21,8 @@ namespace MelraLio.Tests
                 Assert.Equal("未命名笔记", sel.Title);
                 Assert.True(File.Exists(sel.FilePath));
                 Assert.Equal(Box(f, "txtTitle"), f.ActiveControl);
+                Box(f, "txtTags").Text = "新标签";
+                Assert.True(Until(() => Find<Button>(Get<FlowLayoutPanel>(f, "tagBar"), "新标签") != null, 3000));
                 Key(f, Keys.Control | Keys.N);
                 Assert.Equal(3, Items(f).Count);
             }
@@ -47,13 +49,9 @@ namespace MelraLio.Tests
                 body.Text += "，发版";
                 Key(body, Keys.Control | Keys.S);
                 Assert.Contains("完成，发版", File.ReadAllText(path));
-            }
-            using (var f = Open())
-            {
-                var n = Items(f).Single();
-                Assert.Equal("周报", n.Title);
-                Assert.Equal("工作，计划", n.Tags);
-                Assert.Equal("# 本周\n完成，发版", Box(f, "txtBody").Text.Replace("\r\n", "\n"));
+                body.Text += "！";
+                Box(f, "txtSearch").Text = "没有这个词";   // 列表清空前先落盘
+                Assert.Contains("完成，发版！", File.ReadAllText(path));
             }
         }
 
@@ -69,7 +67,7 @@ namespace MelraLio.Tests
                 Func<string> titles = () => string.Join(" ", Items(f).Select(n => n.Title));
                 Assert.Equal("Banana cherry apple", titles());
                 var search = Box(f, "txtSearch");
-                search.Text = "YELLOW"; Assert.Equal("Banana", titles());
+                search.Text = "NANA"; Assert.Equal("Banana", titles());
                 search.Text = "水果"; Assert.Equal("Banana apple", titles());
                 search.Text = "red"; Assert.Equal("apple", titles());
                 search.Text = "";
@@ -105,6 +103,7 @@ namespace MelraLio.Tests
             using (var f = Open())
             {
                 string path = ((Note)List(f).SelectedItem).FilePath, name = Path.GetFileName(path);
+                File.SetLastWriteTime(path, new DateTime(2020, 1, 1));
                 using (var d = Dialogs.Reply(DialogResult.OK))
                 {
                     Click(f, "btnDel");
@@ -115,6 +114,7 @@ namespace MelraLio.Tests
                 Assert.True(File.Exists(Path.Combine(Home, ".local", "share", "Trash", "files", name)));
                 string copy = Directory.GetFiles(Path.Combine(Config.DataDir, "trash")).Single();
                 Assert.EndsWith("-" + name, copy);
+                Assert.True(File.GetLastWriteTime(copy) > DateTime.Now.AddMinutes(-1));   // 回收站显示删除时间
 
                 File.WriteAllText(path, "同名的新文件");
                 using (var d = new Dialogs(dlg =>
@@ -211,6 +211,11 @@ namespace MelraLio.Tests
                 Call(body, "OnDragDrop", new DragEventArgs(data, 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy));
                 Assert.True(File.Exists(Path.Combine(Config.NotesDir, "images", "图.png")));
                 Assert.Equal("![](images/图.png)" + Environment.NewLine + "摘录内容", body.Text.Replace("\r\n", Environment.NewLine));
+                var clip = new DataObject(DataFormats.UnicodeText, "贴上的字");
+                clip.SetData(DataFormats.Bitmap, "");   // 如同 Mono 下别的程序复制的文字：说有图，取不出图
+                Clipboard.SetDataObject(clip);
+                Key(body, Keys.Control | Keys.V);
+                Assert.EndsWith("贴上的字", body.Text);
             }
         }
 

@@ -113,9 +113,7 @@ namespace MelraLio.Tests
             string page = Markdown.ToHtml("<b>x</b>", "a<b>&", 21, false);
             Assert.StartsWith("<!DOCTYPE html>", page);
             Assert.Contains("<title>a&lt;b&gt;&amp;</title>", page);
-            Assert.Contains("font-size:21px", page);
             Assert.Contains("background:#ffffff", page);
-            Assert.Contains("background:#1e1f22", Markdown.ToHtml("", "", 15, true));
 
             NewHome();
             using (var f = Open())

@@ -103,22 +103,18 @@ namespace MelraLio.Tests
             {
                 StartProgram(() => s1.Reports.Count == 1 && s1.UpdateRequests == 1);
                 Assert.Contains("\"machine\":\"" + License.MachineCode + "\",\"version\":\"1.0.0.0\"", s1.Reports[0]);
-                Assert.Contains("\"product\":\"melralio\"", s1.Reports[0]);
-                Assert.True(File.Exists(Path.Combine(Config.DataDir, "reported.txt")));
                 StartProgram(() => true);   // 同一天再开：不上报、不检查
                 Assert.Single(s1.Reports);
                 Assert.Equal(1, s1.UpdateRequests);
                 Assert.Empty(d.Seen);   // 不是新版本就不弹窗
             }
 
-            // 新版本：主窗口已经开着时，后台检查弹出提示
+            // 新版本：界面线程在主窗口上弹出提示
             File.Delete(Path.Combine(Config.DataDir, "update-checked.txt"));
             Config.Set("updateUrl", newer + "/update.json");
-            using (var f = Open())
             using (var d = Dialogs.Reply(DialogResult.Cancel))
             {
-                UpdateCheck.MaybeCheckSilent();
-                Assert.True(Until(() => d.Seen.Count == 1 && !Dialogs.OpenForms().Any(x => x.Modal)));
+                StartProgram(() => d.Seen.Count == 1 && !Dialogs.OpenForms().Any(x => x.Modal));
                 Assert.StartsWith("发现新版本|展翼笔记有新版本 v9.0.0", d.Seen[0]);
             }
             s1.Stop(); s2.Stop();

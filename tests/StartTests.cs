@@ -32,6 +32,13 @@ namespace MelraLio.Tests
                 Assert.Equal("会议记录", sel.Title);
                 Assert.Equal("# 周会\n\n- 发版\n", Box(f, "txtBody").Text.Replace("\r\n", "\n"));
                 Assert.StartsWith(Config.NotesDir, sel.FilePath);
+                Assert.Same(sel, Get<Note>(f, "current"));
+                md = sel.FilePath;
+            }
+            using (var f = Open(md))   // 已在笔记目录里：直接选中，不再复制
+            {
+                Assert.Equal(md, ((Note)List(f).SelectedItem).FilePath);
+                Assert.Single(Directory.GetFiles(Config.NotesDir, "*.md"));
             }
         }
     }

@@ -279,7 +279,7 @@ namespace MelraLio
             {
                 ApplyTheme();
                 // 从资源管理器 / 关联文件打开的 .md 文件
-                if (!string.IsNullOrEmpty(openPath)) OpenExternal(openPath);
+                if (!string.IsNullOrEmpty(openPath)) { RefreshList(); OpenExternal(openPath); }   // 先载入列表，已在库里的才认得出
                 Cloud.Load();
                 EnsureWelcomeNote();
                 // 每日首次打开做一次自动备份（后台线程做，不阻塞界面）
@@ -542,6 +542,7 @@ namespace MelraLio
             }
             else if (filtered.Count == 0)
             {
+                if (dirty) SaveCurrent();   // 清空编辑器之前先落盘
                 current = null;
                 LoadIntoEditor(null);
             }
@@ -842,7 +843,7 @@ namespace MelraLio
             txtSearch.Text = "";
             RefreshList();
             int idx = lst.Items.Cast<Note>().ToList().FindIndex(x => x.FilePath == n.FilePath);
-            if (idx >= 0) { loading = true; lst.SelectedIndex = idx; loading = false; }
+            if (idx >= 0) { loading = true; lst.SelectedIndex = idx; loading = false; n = (Note)lst.Items[idx]; }   // 编辑列表里的那一份
             current = n;
             LoadIntoEditor(n);
             txtTitle.Focus();
@@ -865,6 +866,7 @@ namespace MelraLio
                     Directory.CreateDirectory(trash);
                     string dst = Path.Combine(trash, DateTime.Now.ToString("yyyyMMdd-HHmmss-") + Path.GetFileName(current.FilePath));
                     File.Copy(current.FilePath, dst, true);
+                    File.SetLastWriteTime(dst, DateTime.Now);   // 回收站按它显示删除时间
                 } catch { }
                 if (File.Exists(current.FilePath))
                     Microsoft.VisualBasic.FileIO.FileSystem.DeleteFile(current.FilePath,
@@ -1127,7 +1129,7 @@ namespace MelraLio
             {
                 if (current == null) { MessageBox.Show("先新建或选中一篇笔记，再贴图。"); return; }
                 Image img = Clipboard.GetImage();
-                if (img == null) return;
+                if (img == null) { txtBody.Paste(); return; }   // 没有图片（Mono 下纯文本也算）就照常粘贴文本
                 string dir = Path.Combine(store.Dir, "images");
                 Directory.CreateDirectory(dir);
                 string file = DateTime.Now.ToString("yyyyMMdd-HHmmss") + "-" + Guid.NewGuid().ToString("N").Substring(0, 4) + ".png";
@@ -1387,7 +1389,9 @@ namespace MelraLio
                                 {
                                     string td = System.IO.Path.Combine(Config.DataDir, "trash");
                                     System.IO.Directory.CreateDirectory(td);
-                                    System.IO.File.Copy(p, System.IO.Path.Combine(td, "del-" + System.IO.Path.GetFileName(p)), true);
+                                    string dst = System.IO.Path.Combine(td, "del-" + System.IO.Path.GetFileName(p));
+                                    System.IO.File.Copy(p, dst, true);
+                                    System.IO.File.SetLastWriteTime(dst, DateTime.Now);
                                     System.IO.File.Delete(p); written++;
                                 } catch { }
                             }
