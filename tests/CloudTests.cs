@@ -107,15 +107,15 @@ namespace MelraLio.Tests
                 List(f).SelectedIndex = Items(f).FindIndex(n => n.Title == "共享");
                 Assert.True(File.Exists(Path.Combine(Config.NotesDir, "images", "p.png")));
 
-                Other(url, "push", Push("k2.md", "轮询到的", DateTime.Now));
-                Assert.True(Until(() => Items(f).Any(n => n.Title == "轮询到的")));
+                Other(url, "push", Push(Path.GetFileName(shared.FilePath), "轮询到的", DateTime.Now));
+                Assert.True(Until(() => Box(f, "txtBody").Text == "轮询到的"));   // 打开着的这篇也换成新版本
 
                 Get<System.Windows.Forms.Timer>(f, "autoSyncTimer").Stop();   // 只看保存后的那次推送
                 Click(f, "btnNew");
                 Box(f, "txtTitle").Text = "乙新建";
                 Box(f, "txtBody").Text = "新正文";
                 Assert.True(Until(() => Other(url, "pull", "\"since\":0").Contains("新正文")));
-                List(f).SelectedIndex = Items(f).FindIndex(n => n.Title == "共享");
+                List(f).SelectedIndex = Items(f).FindIndex(n => n.Title == "轮询到的");
                 using (Dialogs.Reply(DialogResult.OK)) Click(f, "btnDel");
             }
 

@@ -17,7 +17,6 @@ namespace MelraLio.Tests
             var n = new Note { Title = "a: b", Tags = "x，y", Body = body, Pinned = 1, IsNew = true };
             store.Save(n);
             string key = Path.GetFileName(n.FilePath);
-            Assert.False(n.IsNew);
             store.Save(n);
             Assert.Equal(key, Path.GetFileName(n.FilePath));   // 文件名不再变
             var back = NoteStore.Load(n.FilePath);

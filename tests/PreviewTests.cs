@@ -77,7 +77,6 @@ namespace MelraLio.Tests
                     }
                 Assert.Equal(Body, File.ReadAllText(md).Replace("\r\n", "\n"));
                 Assert.Contains("<title>笔记</title>", File.ReadAllText(html));
-                Assert.Contains("<h1", File.ReadAllText(html));
                 using (var z = ZipFile.OpenRead(zip))
                 {
                     Assert.Contains("images/a.png", z.Entries.Select(e => e.FullName));

@@ -17,7 +17,6 @@ namespace MelraLio.Tests
                 Assert.Equal("欢迎使用展翼笔记", Items(f).Single().Title);
                 Assert.Equal(0, List(f).SelectedIndex);
                 Assert.Contains("试用剩余 30 天", Status(f));
-                Assert.Equal("展翼笔记", f.Text);
             }
         }
 

@@ -44,6 +44,7 @@ namespace MelraLio
         private WheelFilter wheelFilter;
         private System.Windows.Forms.Timer autoSyncTimer;
         private bool syncing;
+        private readonly object syncLock = new object();
         private bool sortByTitle;
         private Panel findBar;
         private TextBox txtFind;
@@ -527,8 +528,11 @@ namespace MelraLio
                 {
                     loading = true;
                     lst.SelectedIndex = idx;
+                    Note old = current;
                     current = filtered[idx];
                     loading = false;
+                    // 文件被同步改过、编辑器里没有未存的改动 → 重新载入，免得旧内容被自动保存写回去
+                    if (!dirty && (old.Title != current.Title || old.Tags != current.Tags || old.Body != current.Body)) LoadIntoEditor(current);
                     return;
                 }
             }
@@ -1168,6 +1172,12 @@ namespace MelraLio
                         Directory.CreateDirectory(dir);
                         string name = Path.GetFileName(f);
                         string dst = Path.Combine(dir, name);
+                        // 同名的另一张图已在 images 里 → 换个名字，不能指向旧图
+                        if (File.Exists(dst) && !File.ReadAllBytes(dst).SequenceEqual(File.ReadAllBytes(f)))
+                        {
+                            name = Path.GetFileNameWithoutExtension(f) + "-" + Guid.NewGuid().ToString("N").Substring(0, 4) + Path.GetExtension(f);
+                            dst = Path.Combine(dir, name);
+                        }
                         if (!File.Exists(dst)) File.Copy(f, dst);
                         txtBody.SelectedText = "![](images/" + name + ")" + Environment.NewLine;
                     }
@@ -1352,9 +1362,12 @@ namespace MelraLio
         // DoSync 负责标记同步中，真正做事的是 DoSyncCore
         private string DoSync()
         {
-            syncing = true;
-            try { return DoSyncCore(); }
-            finally { syncing = false; }
+            lock (syncLock)   // 轮询和「立即同步」可能撞上，一次只跑一个
+            {
+                syncing = true;
+                try { return DoSyncCore(); }
+                finally { syncing = false; }
+            }
         }
         private string DoSyncCore()
         {
