@@ -110,14 +110,4 @@ namespace MelraLio
             catch (Exception ex) { MessageBox.Show("恢复失败：" + ex.Message); }
         }
     }
-
-    // License & activation
-    public enum LicenseState
-    {
-        TrialValid,
-        TrialExpired,
-        Activated,
-        ClockTampered,
-        FreePromo, // 免费推广，不限期
-    }
 }
