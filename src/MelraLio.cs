@@ -68,7 +68,7 @@ namespace MelraLio
             var sub1 = new Label { Text = sub, ForeColor = Color.FromArgb(110, 110, 110), Location = new Point(26, 58), Width = 500, Height = 40 };
 
             var l1 = new Label { Text = "本机机器码", ForeColor = Color.Gray, Location = new Point(26, 104), AutoSize = true };
-            var txtCode = new TextBox { Text = machine, ReadOnly = true, Location = new Point(26, 126), Width = 380, Font = new Font("Consolas", 11f), BackColor = Color.FromArgb(246, 246, 247), BorderStyle = BorderStyle.FixedSingle };
+            var txtMachine = new TextBox { Text = machine, ReadOnly = true, Location = new Point(26, 126), Width = 380, Font = new Font("Consolas", 11f), BackColor = Color.FromArgb(246, 246, 247), BorderStyle = BorderStyle.FixedSingle };
             var copyBtn = new Button { Text = "复制", Location = new Point(414, 124), Width = 100, Height = 27, FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(244, 244, 245), FlatAppearance = { BorderSize = 0 } };
             copyBtn.Click += delegate { try { Clipboard.SetText(machine); MessageBox.Show("机器码已复制，发给客服即可拿到激活码。"); } catch { } };
 
@@ -83,7 +83,7 @@ namespace MelraLio
 
             var note = new Label { Text = "购买 / 续期：QQ 10000000　微信 vendor_wechat　邮箱 sales@notes-vendor.example", ForeColor = Color.FromArgb(120, 120, 120), Location = new Point(26, 352), AutoSize = true };
 
-            Controls.Add(title); Controls.Add(sub1); Controls.Add(l1); Controls.Add(txtCode); Controls.Add(copyBtn);
+            Controls.Add(title); Controls.Add(sub1); Controls.Add(l1); Controls.Add(txtMachine); Controls.Add(copyBtn);
             Controls.Add(l2); Controls.Add(this.txtCode); Controls.Add(lblMsg);
             Controls.Add(actBtn); Controls.Add(skipBtn); Controls.Add(note);
             AcceptButton = actBtn;

@@ -56,7 +56,7 @@ namespace MelraLio
         private int Dp(int v) { return (int)Math.Round(v * uiScale); }
 
         private bool Dark { get { return Config.Get("theme", "light") == "dark"; } }
-        private int BodyFontSize { get { int s = Config.GetInt("fontSize", 15); return s; } }
+        private int BodyFontSize { get { return Config.GetInt("fontSize", 15); } }
 
         private static float DetectScale()
         {
@@ -369,11 +369,11 @@ namespace MelraLio
         {
             bool dark = Dark;
             var fg = dark ? Color.FromArgb(30, 31, 34) : Color.White;
-            var fgLight = dark ? Color.FromArgb(227, 227, 227) : Color.FromArgb(32, 32, 32);
+            var textColor = dark ? Color.FromArgb(227, 227, 227) : Color.FromArgb(32, 32, 32);
             var bg = dark ? Color.FromArgb(24, 25, 28) : Color.FromArgb(250, 250, 250);
             BackColor = bg;
-            txtBody.BackColor = fg; txtBody.ForeColor = fgLight;
-            txtTitle.BackColor = fg; txtTitle.ForeColor = fgLight;
+            txtBody.BackColor = fg; txtBody.ForeColor = textColor;
+            txtTitle.BackColor = fg; txtTitle.ForeColor = textColor;
             lst.BackColor = fg;
             previewHost.BackColor = fg;
             editorPanel.BackColor = fg;
@@ -460,16 +460,16 @@ namespace MelraLio
         // ---------------------------------------------------------------
         private void RefreshTagBar()
         {
-            var all0 = new List<string>();
+            var tags = new List<string>();
             foreach (var n in all)
             {
                 foreach (var t in (n.Tags ?? "").Split(new[] { ',', '，' }, StringSplitOptions.RemoveEmptyEntries))
-                    if (!all0.Contains(t.Trim())) all0.Add(t.Trim());
+                    if (!tags.Contains(t.Trim())) tags.Add(t.Trim());
             }
             tagBar.SuspendLayout();
             tagBar.Controls.Clear();
             tagBar.Controls.Add(TagChip("全部", tagFilter == ""));
-            foreach (var t in all0) { var tt = t; tagBar.Controls.Add(TagChip(tt, tagFilter == tt)); }
+            foreach (var t in tags) tagBar.Controls.Add(TagChip(t, tagFilter == t));
             tagBar.ResumeLayout();
         }
 

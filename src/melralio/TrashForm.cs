@@ -15,8 +15,8 @@ namespace MelraLio
         private readonly ListBox lst;
         private readonly Label lblInfo;
         public int RestoredCount { get; private set; }
-        private readonly float s;
-        private int P(int v) { return (int)Math.Round(v * s); }
+        private readonly float scale;
+        private int P(int v) { return (int)Math.Round(v * scale); }
         private static float DetectScale()
         {
             try
@@ -28,7 +28,7 @@ namespace MelraLio
 
         public TrashForm(string notesDir)
         {
-            this.s = DetectScale();
+            this.scale = DetectScale();
             this.notesDir = notesDir;
             this.trashDir = Path.Combine(Config.DataDir, "trash");
             this.Text = "回收站";
@@ -87,8 +87,7 @@ namespace MelraLio
             try
             {
                 // recover original name: drop "del-" prefix if any
-                string name = item.Name;
-                string orig = name;
+                string orig = item.Name;
                 if (orig.StartsWith("del-")) orig = orig.Substring(4);
                 // If there's another timestamp prefix (yyyyMMdd-HHmmss-), strip it
                 int idx = orig.IndexOf('-');
